@@ -40,18 +40,18 @@ static int key_down(int vk)
     return k && (keys[k / 8] >> (k % 8)) & 1;
 }
 
-short GetKeyState(int nVirtKey)
-{
-    XkbStateRec state;
-    short r = key_down(nVirtKey) ? (short)0x8000 : 0;
-    if (nVirtKey == 0x14 && XkbGetState(ui, XkbUseCoreKbd, &state) == Success && (state.locked_mods & LockMask))
-        r |= 1;
-    return r;
-}
-
 short GetAsyncKeyState(int vKey)
 {
     return key_down(vKey) ? (short)0x8000 : 0;
+}
+
+short GetKeyState(int nVirtKey)
+{
+    XkbStateRec state;
+    short r = GetAsyncKeyState(nVirtKey);
+    if (nVirtKey == 0x14 && XkbGetState(ui, XkbUseCoreKbd, &state) == Success && (state.locked_mods & LockMask))
+        r |= 1;
+    return r;
 }
 
 void keybd_event(unsigned char bVk, unsigned char bScan, int dwFlags, int dwExtraInfo)
