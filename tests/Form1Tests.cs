@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Sendkeys.Tests
 {
-    // The jobs J1..J9 of ../shared/NOTES.md, on the X display in DISPLAY with no window manager
+    // The program's jobs, on the X display in DISPLAY with no window manager
     // (Mono's SendKeys then types into the form's own list), with stubs/libuser32.so beside the program.
     public class Form1Tests
     {
@@ -25,7 +25,7 @@ namespace Sendkeys.Tests
         private static extern int UnregisterHotKey(int hwnd, int id);
 
         [Fact]
-        public void J1_StartShowsTheListMenusAndTrayAndHoldsInsert() => OnUiThread(() =>
+        public void StartShowsTheListMenusAndTrayAndHoldsInsert() => OnUiThread(() =>
         {
             var form = Shown();
             Assert.Equal("Sendkeys", form.Text);
@@ -41,7 +41,7 @@ namespace Sendkeys.Tests
         });
 
         [Fact]
-        public void J3_OpenReadsGbkLinesAndCancelLeavesThem() => OnUiThread(() =>
+        public void OpenReadsGbkLinesAndCancelLeavesThem() => OnUiThread(() =>
         {
             var file = Path.Combine(Path.GetTempPath(), "sendkeys-script.txt");
             File.WriteAllLines(file, new[] { "abc // 注释", "Sleep 1500" }, Encoding.GetEncoding(936));
@@ -57,7 +57,7 @@ namespace Sendkeys.Tests
         });
 
         [Fact]
-        public void J4_CtrlASelectsEveryLine() => OnUiThread(() =>
+        public void CtrlASelectsEveryLine() => OnUiThread(() =>
         {
             var form = Shown("a", "b", "c");
             Xdotool("key ctrl+a");
@@ -66,7 +66,7 @@ namespace Sendkeys.Tests
         });
 
         [Fact]
-        public void J5_InsertTypesTheSelectedLines() => OnUiThread(() =>
+        public void InsertTypesTheSelectedLines() => OnUiThread(() =>
         {
             var form = Shown("abc", "d");
             var typed = Typed(form);
@@ -77,7 +77,7 @@ namespace Sendkeys.Tests
         });
 
         [Fact]
-        public void J5_LinesDropCommentsSkipInsertShowErrorsSleepAndCapsLockGoesOff() => OnUiThread(() =>
+        public void LinesDropCommentsSkipInsertShowErrorsSleepAndCapsLockGoesOff() => OnUiThread(() =>
         {
             var form = Shown("a  // z", "{Ins}", "{INSERT}", "{BADKEY}", "Sleep 800");
             var typed = Typed(form);
@@ -98,7 +98,7 @@ namespace Sendkeys.Tests
         });
 
         [Fact]
-        public void J6_TrayRestoresTheWindowAndExitEndsTheProgram() => OnUiThread(() =>
+        public void TrayRestoresTheWindowAndExitEndsTheProgram() => OnUiThread(() =>
         {
             var form = new Form1(); // not shown: with no window manager a shown window stays Normal
             form.WindowState = FormWindowState.Minimized;
@@ -111,7 +111,7 @@ namespace Sendkeys.Tests
         });
 
         [Fact]
-        public void J7_QuitEndsTheProgramAndClosingFreesInsert() => OnUiThread(() =>
+        public void QuitEndsTheProgramAndClosingFreesInsert() => OnUiThread(() =>
         {
             var quit = new Form1();
             AssertEnds(quit, quit.menuClose);
@@ -121,7 +121,7 @@ namespace Sendkeys.Tests
         });
 
         [Fact]
-        public void J8_UsageShowsTheUsageFileInNotepad() => OnUiThread(() =>
+        public void UsageShowsTheUsageFileInNotepad() => OnUiThread(() =>
         {
             var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "notepad-" + Guid.NewGuid())).FullName;
             var got = Path.Combine(dir, "got");
@@ -135,7 +135,7 @@ namespace Sendkeys.Tests
         });
 
         [Fact]
-        public void J9_AboutShowsTheAuthorAndProductName() => OnUiThread(() =>
+        public void AboutShowsTheAuthorAndProductName() => OnUiThread(() =>
         {
             string text = null;
             OnModal(box => { text = MessageText(box); box.Close(); });
